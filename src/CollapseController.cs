@@ -417,9 +417,10 @@ namespace CardBarCollapse
                 barWidthPx = Mathf.Clamp(pxSquare * 0.28f, 5f, 18f) * CardBarCollapsePlugin.SidebarWidth.Value;
                 float pad = pxSquare * 0.15f;
                 float mid = (rowsTop + rowsBottom) * 0.5f;
-                // Packs the bar's box into one vector: x is the right edge of the screen, y is the
-                // rows' middle and z is the height with padding above and below.
-                var target = new Vector3(Screen.width,
+                // Packs the bar's box into one vector: x is the rows' left edge, where the bar's
+                // right edge meets them, y is the rows' middle and z is the height with padding
+                // above and below.
+                var target = new Vector3(col,
                     mid,
                     rowsTop - rowsBottom + pad * 2f);
                 // Snaps into place the first time and whenever the bar was fully hidden, so it
