@@ -62,7 +62,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -108,8 +107,7 @@ namespace BepInEx.Bootstrap
                     }
                 }
 
-                var meta = type.GetCustomAttribute<BepInPlugin>();
-                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+                PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo();
                 manager.AddComponent(type);
             }
 

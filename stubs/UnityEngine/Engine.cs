@@ -79,7 +79,6 @@ namespace UnityEngine
     // An orthographic camera looking along +z.
     public class Camera : Behaviour
     {
-        public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
         public float aspect => (float)Screen.width / Screen.height;
         public static Camera main => Engine.Live<Camera>().FirstOrDefault();

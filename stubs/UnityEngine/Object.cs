@@ -174,10 +174,6 @@ namespace UnityEngine
             }
         }
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public Transform transform => (Transform)components[0];
         public int layer { get; set; }
         public bool activeSelf { get; internal set; } = true;
