@@ -71,7 +71,7 @@ namespace UnityEngine
             {
                 newParent.children.Add(this);
             }
-            else if (!destroyed)
+            else
             {
                 Roots.Add(this);
             }
