@@ -237,14 +237,15 @@ namespace Example
             w.WriteLine($"settings: CollapseRows={CardBarCollapsePlugin.Collapsed.Value} SidebarWidth={CardBarCollapsePlugin.SidebarWidth.Value:0.##} AnimationSpeed={CardBarCollapsePlugin.AnimSpeed.Value:0.##} ShowCardCount={CardBarCollapsePlugin.ShowCount.Value} CardPreviewSize={CardBarCollapsePlugin.PreviewSize.Value:0.##}");
             for (int i = 0; i < Bars.Count; i++)
             {
-                w.WriteLine($"row {i}: cards {string.Join(" ", Squares(i).Select(s => $"{ScreenRect(s)} scale {s.localScale.x:0.##}"))}");
+                var squares = Squares(i);
+                w.WriteLine($"row {i}: cards {string.Join(" ", squares.Select(s => $"{ScreenRect(s)} scale {s.localScale.x:0.##}"))}");
                 var chip = Chip(i);
                 if (chip != null)
                 {
                     w.WriteLine($"  chip {ScreenRect(chip)} scale {chip.localScale.x:0.##} shown={chip.gameObject.activeInHierarchy} text \"{chip.GetComponentInChildren<TMP_Text>(true).text}\" colour {chip.GetComponent<Image>().color}");
                 }
 
-                w.WriteLine($"  icons {string.Join(" ", Squares(i).Select(s => s.Find("Icon").localScale.x.ToString("0.##")))}");
+                w.WriteLine($"  icons {string.Join(" ", squares.Select(s => s.Find("Icon").localScale.x.ToString("0.##")))}");
                 var preview = Preview(i);
                 if (preview != null)
                 {
@@ -258,7 +259,7 @@ namespace Example
                 + (mesh.Count > 0 ? $" x {mesh.Min(v => v.x):0.##}..{mesh.Max(v => v.x):0.##} y {mesh.Min(v => v.y):0.##}..{mesh.Max(v => v.y):0.##}" : ""));
             if (jeustice)
             {
-                w.Write($"language button drawn {JeusticeChaos.LanguageToggle.Draws} times{Environment.NewLine}");
+                w.WriteLine($"language button drawn {JeusticeChaos.LanguageToggle.Draws} times");
             }
 
             return w.ToString();
@@ -315,8 +316,9 @@ namespace Example
             switch (words.FirstOrDefault())
             {
                 case "card":
-                    AddCard(int.Parse(words[1]), string.Join(" ", words.Skip(2)));
-                    return $"player {words[1]} picked {string.Join(" ", words.Skip(2))}";
+                    var card = string.Join(" ", words.Skip(2));
+                    AddCard(int.Parse(words[1]), card);
+                    return $"player {words[1]} picked {card}";
                 case "frames":
                     Frames(int.Parse(words[1]));
                     return $"ran {words[1]} frames";
