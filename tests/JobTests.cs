@@ -13,7 +13,6 @@ using static CardBarCollapse.CardBarCollapsePlugin;
 
 namespace Tests
 {
-    // J1: load.
     public class LoadTests
     {
         [Fact]
@@ -40,7 +39,6 @@ namespace Tests
         }
     }
 
-    // J2: fold rows.
     public class FoldTests
     {
         [Fact]
@@ -80,7 +78,6 @@ namespace Tests
         }
     }
 
-    // J3: open on hover.
     public class HoverTests
     {
         [Fact]
@@ -113,7 +110,6 @@ namespace Tests
         }
     }
 
-    // J4: sidebar, and BarShape that draws it.
     public class SidebarTests
     {
         [Fact]
@@ -180,7 +176,6 @@ namespace Tests
         }
     }
 
-    // J5: card preview.
     public class PreviewTests
     {
         private static Host Open(int players = 2)
@@ -271,7 +266,6 @@ namespace Tests
         }
     }
 
-    // J6: icon fit.
     public class IconTests
     {
         private static Transform TemplateIcon(Host host, int player) => host.Bars[player].transform.GetChild(0).Find("Icon");
@@ -306,7 +300,6 @@ namespace Tests
         }
     }
 
-    // J7 and J8: the settings page, and Card Bar Patch's page on it.
     public class MenuTests
     {
         [Fact]
@@ -374,7 +367,6 @@ namespace Tests
         }
     }
 
-    // J9 and J10: Jeustice Chaos, and unload.
     public class OtherModAndUnloadTests
     {
         [Fact]
