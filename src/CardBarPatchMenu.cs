@@ -26,7 +26,7 @@ namespace CardBarCollapse
             try
             {
                 var api = AccessTools.TypeByName("UnboundLib.Utils.UI.ModOptions");
-                var register = AccessTools.Method(api, "RegisterMenu", null, null);
+                var register = AccessTools.Method(api, "RegisterMenu");
                 inPauseMenu = AccessTools.Field(api, "inPauseMenu");
                 if (register != null)
                     harmony.Patch(register, prefix: new HarmonyMethod(typeof(CardBarPatchMenu), nameof(Catch)));
