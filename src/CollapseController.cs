@@ -497,11 +497,11 @@ namespace CardBarCollapse
             bends.Clear();
             foreach (var r in rows)
             {
-                bool has2 = r.bar != null && r.cards.Count > 0 && r.bar.gameObject.activeInHierarchy
+                bool hasSpan = r.bar != null && r.cards.Count > 0 && r.bar.gameObject.activeInHierarchy
                     && RowSpan(r, out r.spanTop, out r.spanBottom);
-                float raiseT = has2 && folded && r.hoverTimer > 0f ? 1f : 0f;
+                float raiseT = hasSpan && folded && r.hoverTimer > 0f ? 1f : 0f;
                 r.raise = Mathf.SmoothDamp(r.raise, raiseT, ref r.raiseVel, 0.07f, Mathf.Infinity, dt);
-                if (!has2 || r.raise < 0.002f)
+                if (!hasSpan || r.raise < 0.002f)
                 {
                     continue;
                 }
@@ -1152,8 +1152,8 @@ namespace CardBarCollapse
                 // The chip sits under the bar's parent, not the bar. Dividing by the parent's
                 // scale makes the chip match the bar's world scale. A parent scale near zero gives
                 // 1.
-                float fx = Safe(barScale.x, parentScale.x);
-                float fy = Safe(barScale.y, parentScale.y);
+                float fx = SafeRatio(barScale.x, parentScale.x);
+                float fy = SafeRatio(barScale.y, parentScale.y);
 
                 // Shrinks away over the first part of the row opening.
                 float chipT = Mathf.Clamp01(r.open / HoverGrace);
@@ -1163,7 +1163,7 @@ namespace CardBarCollapse
             }
         }
 
-        private static float Safe(float a, float b) => Mathf.Abs(b) < 1e-6f ? 1f : a / b;
+        private static float SafeRatio(float a, float b) => Mathf.Abs(b) < 1e-6f ? 1f : a / b;
 
         private static float EaseInCubic(float x) => x * x * x;
 
