@@ -72,12 +72,12 @@ namespace CardBarCollapse
                     CurrentCardRef(bar) = cc;
                     created = true;
                 }
-                bool was = cc != null && cc.activeInHierarchy;
+                bool wasActive = cc != null && cc.activeInHierarchy;
                 // A card the game showed normally is left untouched; one from a failed hover, one
                 // created here, or an inactive one is finished.
-                if (cc != null && (gameError != null || created || !was)) Finish(cc);
+                if (cc != null && (gameError != null || created || !wasActive)) Finish(cc);
 
-                if (logs++ < 4) Log.LogInfo($"preview '{card.cardName}': game code {(gameError == null ? "ok" : "threw " + gameError.GetType().Name)}, card object {(cc == null ? "MISSING" : created ? "created by mod" : "from game")}, was active={was}, now active={cc != null && cc.activeInHierarchy}");
+                if (logs++ < 4) Log.LogInfo($"preview '{card.cardName}': game code {(gameError == null ? "ok" : "threw " + gameError.GetType().Name)}, card object {(cc == null ? "MISSING" : created ? "created by mod" : "from game")}, was active={wasActive}, now active={cc != null && cc.activeInHierarchy}");
                 if (cc != null) PlaceBeside(cc, btn.transform);
                 // Reported after placement, and only when Enter got this far without throwing.
                 CollapseController.Instance?.SetHovered(btn.transform, bar);
@@ -183,10 +183,10 @@ namespace CardBarCollapse
                 root.position += new Vector3(centre.x - b.center.x, centre.y - b.center.y, 0f);
 
                 // Remembered so Hold can keep the preview where it was placed.
-                CardPreview.held = cc;
+                held = cc;
                 // Overwritten on every placement; only the most recent card is held.
-                CardPreview.heldPos = root.position;
-                CardPreview.heldScale = root.localScale;
+                heldPos = root.position;
+                heldScale = root.localScale;
 
                 if (layoutLogs++ < 4)
                     Log.LogInfo($"preview spot: rows box x {worldRows.x:F1}..{worldRowsTop.x:F1}, y {worldRows.y:F1}..{worldRowsTop.y:F1}; screen x {bl.x:F1}..{tr.x:F1}; card {b.size.x:F1} x {b.size.y:F1} (size {scale:F2}); {(side ? (right ? "right of rows" : "left of rows") : "below rows")} at ({centre.x:F1}, {centre.y:F1})");
