@@ -529,12 +529,12 @@ namespace CardBarCollapse
             sidebar.localScale = new Vector3(pop, pop, 1f);
 
             // Dim once every arm has relaxed back to straight (< 0.5px).
-            float fadeTarget = folded || maxRaise > 0.5f ? 1f : OpenDuration;
+            float fadeTarget = folded || maxRaise > 0.5f ? 1f : 0.45f;
             alphaNow = Mathf.MoveTowards(alphaNow, fadeTarget, dt * 4f);
 
             // The glow reaches 0.25 on full hover. A click flash starts at 0.35 and fades away
             // quadratically.
-            float hoverGlow = Mathf.Max(HoverGrace * hoverV, 0.35f * flash * flash);
+            float hoverGlow = Mathf.Max(0.25f * hoverV, 0.35f * flash * flash);
             if (shape != null)
             {
                 float radius = CornerRadius(sf);
@@ -988,7 +988,7 @@ namespace CardBarCollapse
                             icon.localPosition.z);
                         state = "drawn at frame size, restored to full size";
                     }
-                    else if (Mathf.Min(fs.x / art.size.x, fs.y / art.size.y) <= HoverScale)
+                    else if (Mathf.Min(fs.x / art.size.x, fs.y / art.size.y) <= 1.1f)
                     {
                         state = "already fills the frame, left as is";
                     }
@@ -1155,8 +1155,8 @@ namespace CardBarCollapse
                 float fx = SafeRatio(barScale.x, parentScale.x);
                 float fy = SafeRatio(barScale.y, parentScale.y);
 
-                // Shrinks away over the first part of the row opening.
-                float chipT = Mathf.Clamp01(r.open / HoverGrace);
+                // Shrinks away over the first quarter of the row opening.
+                float chipT = Mathf.Clamp01(r.open / 0.25f);
                 float pop = EaseOutBack(r.chipShown) * (1f - EaseInCubic(chipT));
 
                 r.chip.localScale = new Vector3(fx * pop, fy * pop, 1f);
