@@ -214,12 +214,8 @@ namespace Example
             page = null;
         }
 
-        public static Rect ScreenRect(Transform t)
-        {
-            var corners = new Vector3[4];
-            ((RectTransform)t).GetWorldCorners(corners);
-            return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
-        }
+        // Every rectangle here lies on a screen-space overlay canvas, so no camera is needed.
+        public static Rect ScreenRect(Transform t) => CollapseController.ScreenRect((RectTransform)t, null);
 
         public List<Transform> Squares(int player) => Bars[player].GetComponentsInChildren<CardBarButton>().Select(b => b.transform).ToList();
 

@@ -684,7 +684,7 @@ namespace CardBarCollapse
 
         private static readonly Vector3[] corners = new Vector3[4];
 
-        private static Rect ScreenRect(RectTransform rt, Camera cam)
+        internal static Rect ScreenRect(RectTransform rt, Camera cam)
         {
             rt.GetWorldCorners(corners);
             var min = RectTransformUtility.WorldToScreenPoint(cam, corners[0]);
