@@ -326,7 +326,8 @@ namespace Example
                 case "menu":
                     return string.Concat(Menu().Select(Describe)).TrimEnd();
                 case "open":
-                    return Open(string.Join(" ", words.Skip(1))) ? "opened " + page.name : "no page " + string.Join(" ", words.Skip(1));
+                    var name = string.Join(" ", words.Skip(1));
+                    return Open(name) ? "opened " + name : "no page " + name;
                 case "set":
                     return Set(string.Join(" ", words.Skip(1).Take(words.Length - 2)), words.Last());
                 case "back":
